@@ -48,8 +48,9 @@ class SqlServerStandIn
                     else if (type == 0x01)
                     {
                         // The batch runs beside this loop so that an ATTENTION can interrupt it.
+                        byte[] batch = payload;
                         pending.Wait();
-                        pending = Task.Run(() => Send(stream, RunBatch(db, payload)));
+                        pending = Task.Run(() => Send(stream, RunBatch(db, batch)));
                     }
                     else if (type == 0x06)
                     {
