@@ -148,7 +148,7 @@ class ValneNo
                         object result = cmd.ExecuteScalar();
                         // A null result means no rows; a database NULL comes back as DBNull, whose
                         // text is empty too, so both print nothing.
-                        Console.Out.Write(result != null ? result.ToString() : "");
+                        Console.Out.Write(result != null ? FormatValue(result) : "");
                         return 0;
                     }
 
@@ -227,9 +227,8 @@ class ValneNo
                                         else
                                         {
                                             // Every other type, including dates, GUIDs and byte
-                                            // arrays, is written as its default ToString text in
-                                            // quotes.
-                                            sb.Append("\"").Append(EscapeJson(val.ToString())).Append("\"");
+                                            // arrays, is written as text in quotes.
+                                            sb.Append("\"").Append(EscapeJson(FormatValue(val))).Append("\"");
                                         }
                                     }
                                 }
@@ -282,9 +281,10 @@ class ValneNo
         // Byte-order marks, zero-width characters and NULs from pasted or file-sourced text are
         // removed only at the ends, not inside the statement.
         sql = sql.Trim('\uFEFF', '\u200B', '\u200C', '\u200D', '\0', ' ', '\r', '\n', '\t');
-        // Typographic quotes and backticks become plain quotes; this also changes them inside
-        // string literals in the statement.
-        sql = sql.Replace('‘', '\'').Replace('’', '\'').Replace('“', '"').Replace('”', '"').Replace('`', '\'');
+        // Typographic quotes and backticks become plain quotes outside '...' string literals; inside
+        // one they are kept as data.
+        sql = System.Text.RegularExpressions.Regex.Replace(sql, "'[^']*'|[‘’“”`]", m => m.Value.Length > 1 ? m.Value :
+            m.Value.Replace('‘', '\'').Replace('’', '\'').Replace('“', '"').Replace('”', '"').Replace('`', '\''));
         return sql;
     }
 
@@ -295,9 +295,9 @@ class ValneNo
         // still seen; the comment text itself is not skipped.
         string t = s.TrimStart('\uFEFF', '\u200B', '\0', ' ', '\t', '\r', '\n', '-', '/');
         if (t.Length == 0) return false;
-        string upper = t.ToUpperInvariant();
-        // Each keyword needs a trailing space, so "SELECT*" or a keyword followed by a newline is
-        // not recognised and falls through to the Base64 attempt.
+        string upper = t.ToUpperInvariant().Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
+        // Each keyword needs a trailing space, tab or line break, so "SELECT*" is not recognised
+        // and falls through to the Base64 attempt.
         return upper.StartsWith("SET ") || upper.StartsWith("SELECT ") || upper.StartsWith("IF ") ||
                upper.StartsWith("INSERT ") || upper.StartsWith("UPDATE ") || upper.StartsWith("DELETE ") ||
                upper.StartsWith("CREATE ") || upper.StartsWith("ALTER ") || upper.StartsWith("DROP ") ||
@@ -550,11 +550,21 @@ class ValneNo
     {
         if (string.IsNullOrEmpty(s)) return "";
         // Backslashes are escaped first so the backslashes added for quotes and control characters
-        // are not doubled. Other control characters below 0x20 are left unescaped.
-        return s.Replace("\\", "\\\\")
+        // are not doubled. Other control characters below 0x20 become \u00XX escapes.
+        return System.Text.RegularExpressions.Regex.Replace(s.Replace("\\", "\\\\")
                 .Replace("\"", "\\\"")
                 .Replace("\r", "\\r")
                 .Replace("\n", "\\n")
-                .Replace("\t", "\\t");
+                .Replace("\t", "\\t"), "[\u0000-\u001f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
+    }
+
+    // Byte arrays become Base64 and dates ISO 8601 text, so neither depends on the type name or
+    // the machine culture; every other value keeps its default ToString text.
+    private static string FormatValue(object val)
+    {
+        if (val is byte[]) return Convert.ToBase64String((byte[])val);
+        if (val is DateTime || val is DateTimeOffset)
+            return ((IFormattable)val).ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+        return val.ToString();
     }
 }

@@ -201,7 +201,7 @@ class SqlServerStandIn
         }
 
         // Each column's SQL Server type is chosen from the values read: 'L' bigint, 'F' float,
-        // 'B' bit, 'X' varbinary(max), 'N' nvarchar(max).
+        // 'B' bit, 'X' varbinary(max), 'D' datetime2 (declared DATETIME holding text), 'N' nvarchar(max).
         var kinds = new char[count];
         w.Write((byte)0x81);
         w.Write((ushort)count);
@@ -213,6 +213,7 @@ class SqlServerStandIn
                 kinds[i] = (declared[i] == "BIT" || declared[i] == "BOOLEAN") && values.All(v => (long)v == 0 || (long)v == 1) ? 'B' : 'L';
             else if (values.All(v => v is long || v is double)) kinds[i] = 'F';
             else if (values.All(v => v is byte[])) kinds[i] = 'X';
+            else if (declared[i] == "DATETIME" && values.All(v => v is string)) kinds[i] = 'D';
             else kinds[i] = 'N';
 
             w.Write(0);
@@ -221,6 +222,7 @@ class SqlServerStandIn
             else if (kinds[i] == 'F') w.Write(new byte[] { 0x6D, 8 });
             else if (kinds[i] == 'B') w.Write(new byte[] { 0x68, 1 });
             else if (kinds[i] == 'X') w.Write(new byte[] { 0xA5, 0xFF, 0xFF });
+            else if (kinds[i] == 'D') w.Write(new byte[] { 0x2A, 7 });
             else w.Write(new byte[] { 0xE7, 0xFF, 0xFF, 0x09, 0x04, 0xD0, 0x00, 0x34 });
             BVarChar(w, reader.GetName(i));
         }
@@ -243,6 +245,14 @@ class SqlServerStandIn
                 else if (v is DBNull) w.Write((byte)0);
                 else if (kinds[i] == 'L') { w.Write((byte)8); w.Write((long)v); }
                 else if (kinds[i] == 'F') { w.Write((byte)8); w.Write(Convert.ToDouble(v)); }
+                else if (kinds[i] == 'D')
+                {
+                    // Scale 7: 100 ns ticks since midnight in 5 bytes, then days since 0001-01-01 in 3.
+                    DateTime d = DateTime.Parse((string)v, System.Globalization.CultureInfo.InvariantCulture);
+                    w.Write((byte)8);
+                    w.Write(BitConverter.GetBytes(d.TimeOfDay.Ticks), 0, 5);
+                    w.Write(BitConverter.GetBytes((int)(d.Date.Ticks / TimeSpan.TicksPerDay)), 0, 3);
+                }
                 else { w.Write((byte)1); w.Write((byte)(long)v); }
             }
         }

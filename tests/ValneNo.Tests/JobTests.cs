@@ -28,7 +28,8 @@ public class JobTests
     public void QueryPrintsRowsAsJson()
     {
         Check(new[] { "C", "SELECT * FROM t" },
-            "[{\"id\":1,\"name\":\"a\\\"b\\\\\",\"price\":1.5,\"ok\":true},{\"id\":2,\"name\":\"tab\\tx\",\"price\":null,\"ok\":false}]", "", 0);
+            "[{\"id\":1,\"name\":\"a\\\"b\\\\\",\"price\":1.5,\"ok\":true,\"at\":\"2026-12-13T10:20:30.0000000\",\"bin\":\"QUI=\"}," +
+            "{\"id\":2,\"name\":\"tab\\tx\",\"price\":null,\"ok\":false,\"at\":null,\"bin\":null}]", "", 0);
     }
 
     [Theory]
@@ -51,6 +52,7 @@ public class JobTests
 
     [Theory]
     [InlineData("SELECT count(*) FROM t", "2")]
+    [InlineData("SELECT at FROM t", "2026-12-13T10:20:30.0000000")]
     [InlineData("SELECT NULL", "")]
     [InlineData("SELECT 1 WHERE 0", "")]
     public void ScalarPrintsFirstValue(string sql, string expected)
@@ -66,6 +68,7 @@ public class JobTests
     [InlineData(new[] { "SELECT 1 AS a", "C" }, "[{\"a\":1}]")]
     [InlineData(new[] { "C", "B:SELECT 1 AS a", "B:UNION ALL SELECT 2" }, "[{\"a\":1},{\"a\":2}]")]
     [InlineData(new[] { "C", "\uFEFFSELECT ‘x’ AS “v”\u200B" }, "[{\"v\":\"x\"}]")]
+    [InlineData(new[] { "C", "SELECT 'it’s `x`' AS v" }, "[{\"v\":\"it’s `x`\"}]")]
     public void ArgumentForms(string[] tokens, string expected)
     {
         Check(tokens, expected, "", 0);

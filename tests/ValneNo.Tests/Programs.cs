@@ -19,7 +19,7 @@ static class Programs
         Process server = StartServer(port);
         AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Kill();
         string conn = "Server=localhost," + port + ";User Id=sa;Password=x";
-        Run(conn, "CREATE TABLE t(id INTEGER, name TEXT, price REAL, ok BIT); INSERT INTO t VALUES (1,'a\"b\\',1.5,1),(2,'tab\tx',NULL,0)", "nonquery");
+        Run(conn, "CREATE TABLE t(id INTEGER, name TEXT, price REAL, ok BIT, at DATETIME, bin BLOB); INSERT INTO t VALUES (1,'a\"b\\',1.5,1,'2026-12-13 10:20:30',x'4142'),(2,'tab\tx',NULL,0,NULL,NULL)", "nonquery");
         return conn;
     });
 
