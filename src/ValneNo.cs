@@ -347,8 +347,7 @@ class ValneNo
             // Any byte sequence decodes under UTF-8 without throwing, so text that merely looks
             // like Base64 is still returned as decoded text; only a format error from
             // FromBase64String gives the empty result.
-            string decoded = Encoding.UTF8.GetString(bytes);
-            return decoded;
+            return Encoding.UTF8.GetString(bytes);
         }
         catch { return ""; }
     }
@@ -400,8 +399,7 @@ class ValneNo
         }
 
         // 3. Check if string is already SQL or a connection string
-        string trimmed = s.TrimStart();
-        string upper = trimmed.ToUpperInvariant();
+        string upper = s.ToUpperInvariant();
         // A connection string is recognised here only when it starts with a keyword, not when the
         // keyword appears later, so that case goes on to the Base64 attempt.
         if (upper.StartsWith("SERVER=") || upper.StartsWith("DATA SOURCE=") ||
